@@ -25,3 +25,5 @@ public sealed record PhotoTag(
 }
 
 public sealed record MetadataReport(IReadOnlyList<PhotoTag> Tags, bool IsPartial);
+
+public sealed record MetadataSection(string Title, string Value, bool IsPlaceholder = false);
