@@ -18,9 +18,10 @@ public static class InstalledViewer
                 {
                     using var root = RegistryKey.OpenBaseKey(hive, view);
                     using var uninstall = root.OpenSubKey(UninstallKey);
-                    foreach (var name in uninstall?.GetSubKeyNames() ?? [])
+                    if (uninstall is null) continue;
+                    foreach (var name in uninstall.GetSubKeyNames())
                     {
-                        using var entry = uninstall!.OpenSubKey(name);
+                        using var entry = uninstall.OpenSubKey(name);
                         if (entry?.GetValue("InstallLocation") is not string location ||
                             !string.Equals(Path.TrimEndingDirectorySeparator(location), folder, StringComparison.OrdinalIgnoreCase) ||
                             entry.GetValue("UninstallString") is not string command)
