@@ -42,7 +42,7 @@ public static class Metadata
         try { return frame.Metadata as BitmapMetadata; }
         catch (Exception ex) when (IsCodecException(ex)) { return null; }
     }
-    private static bool IsCodecException(Exception ex) => ex is NotSupportedException or ArgumentException or System.Runtime.InteropServices.COMException or InvalidOperationException or IOException;
+    private static bool IsCodecException(Exception ex) => ex is NotSupportedException or ArgumentException or System.Runtime.InteropServices.COMException or InvalidOperationException or IOException or FileFormatException;
 
     private static object? Query(BitmapMetadata? metadata, params IEnumerable<string> paths)
     {

@@ -190,7 +190,7 @@ public partial class ViewerWindow : Window
             photo = loaded.Item1;
             folder = loaded.Item2;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or ArgumentException or COMException or InvalidOperationException or OutOfMemoryException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or ArgumentException or COMException or InvalidOperationException or OutOfMemoryException or FileFormatException)
         {
             if (closing || request != loadRequest) return;
             loadingPhoto = false;

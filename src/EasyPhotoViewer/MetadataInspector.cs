@@ -156,7 +156,7 @@ public static class MetadataInspector
     private static bool IsMetadataError(Exception error) =>
         error is ArgumentException or COMException or
         InvalidOperationException or IOException or NotSupportedException or
-        OverflowException;
+        OverflowException or FileFormatException;
 
     private static T? TryRead<T>(Func<T?> read, Collector collector) where T : class
     {
