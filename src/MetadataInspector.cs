@@ -16,7 +16,7 @@ public static class MetadataInspector
     private const int MaxBinaryPreview = 256;
 
     private static readonly XNamespace Rdf =
-        (XNamespace)"http://www.w3.org/1999/02/22-rdf-syntax-ns#";
+        "http://www.w3.org/1999/02/22-rdf-syntax-ns#";
     private const string EpcNamespace = "http://ns.EasyPhotoCaption.com/";
     private const string XmlNamespace = "http://www.w3.org/XML/1998/namespace";
 
@@ -350,7 +350,7 @@ public static class MetadataInspector
                 XNamespace.Xml + "lang") ?? "";
             result.Add(new(group, lang.Length == 0 ? label
                     : label + " (" + lang + ")",
-                path + (lang.Length == 0 ? "" : " [" + "xml:lang=" + lang + "]"),
+                path + (lang.Length == 0 ? "" : " [xml:lang=" + lang + "]"),
                 Source(element.Name),
                 element.Value));
         }
