@@ -256,10 +256,10 @@ public static class Metadata
             if (marker < 0 || marker == 0 || marker is 0xD9 or 0xDA) return null;
             if (marker is >= 0xD0 and <= 0xD7 or 0x01) continue;
             input.ReadExactly(length);
-            var valid = BinaryPrimitives.ReadUInt16BigEndian(length) - 2;
-            if (valid < 0 || valid > input.Length - input.Position) return null;
-            if (marker != 0xE1) input.Seek(valid, SeekOrigin.Current);
-            else { var bytes = ReadBytes(input, valid); var prefix = "http://ns.adobe.com/xap/1.0/\0"u8; if (bytes.AsSpan().StartsWith(prefix)) return bytes[prefix.Length..]; }
+            var payloadLength = BinaryPrimitives.ReadUInt16BigEndian(length) - 2;
+            if (payloadLength < 0 || payloadLength > input.Length - input.Position) return null;
+            if (marker != 0xE1) input.Seek(payloadLength, SeekOrigin.Current);
+            else { var bytes = ReadBytes(input, payloadLength); var prefix = "http://ns.adobe.com/xap/1.0/\0"u8; if (bytes.AsSpan().StartsWith(prefix)) return bytes[prefix.Length..]; }
         }
         return null;
     }
