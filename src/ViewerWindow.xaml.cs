@@ -159,7 +159,7 @@ public partial class ViewerWindow : Window
         var dialog = new OpenFileDialog
         {
             Title = "Open photo",
-            Filter = "Photos|*.jpg;*.jpeg;*.tif;*.tiff;*.heic;*.heif;*.bmp;*.png|All files|*.*",
+            Filter = PhotoFolder.FileFilter,
             InitialDirectory = displayedPath is null ? "" : Path.GetDirectoryName(displayedPath)
         };
         if (dialog.ShowDialog(this) == true)
@@ -227,7 +227,7 @@ public partial class ViewerWindow : Window
         PhotoImage.Visibility = Visibility.Visible;
         EmptyMessage.Visibility = Visibility.Collapsed;
         sections = photo.Sections;
-        narrative = sections.FirstOrDefault(section => section.Title == "Photo narrative" && !section.IsPlaceholder)?.Value;
+        narrative = sections.FirstOrDefault(section => section.Title == Metadata.NarrativeTitle && !section.IsPlaceholder)?.Value;
         NarrativeButton.IsEnabled = !string.IsNullOrWhiteSpace(narrative);
         if (NarrativeButton.IsEnabled) narrativeReader?.SetPhoto(Path.GetFileName(path), narrative!);
         else narrativeReader?.Close();
@@ -492,7 +492,7 @@ public partial class ViewerWindow : Window
         {
             document.Blocks.Add(new Paragraph(new Bold(new Run(section.Title)))
             { FontSize = titleSize, Margin = new Thickness(0, 6, 0, 2), KeepWithNext = true });
-            if (section.Title == "Photo narrative" && !section.IsPlaceholder)
+            if (section.Title == Metadata.NarrativeTitle && !section.IsPlaceholder)
             {
                 document.Blocks.Add(CreateNarrativePreview(section.Value));
                 continue;
