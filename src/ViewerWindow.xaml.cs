@@ -184,11 +184,9 @@ public partial class ViewerWindow : Window
         try
         {
             path = Path.GetFullPath(path);
-            var loaded = await Task.Run(() => (
+            (photo, folder) = await Task.Run(() => (
                 PhotoLoader.Load(path, frameIndex),
                 switchingFrame || targetIndex is not null ? null : PhotoFolder.List(path)));
-            photo = loaded.Item1;
-            folder = loaded.Item2;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or ArgumentException or COMException or InvalidOperationException or OutOfMemoryException or FileFormatException)
         {
