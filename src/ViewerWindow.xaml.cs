@@ -66,7 +66,7 @@ public partial class ViewerWindow : Window
     private long loadRequest;
 
     // WPF coordinates are device-independent; scale the decoded image explicitly so EXIF resolution
-    // metadata cannot make a 72 dpi TIFF illustrate hundreds of percent at 100 percent zoom.
+    // metadata cannot make a 72 dpi TIFF show at hundreds of percent at 100 percent zoom.
     private double DpiScale => VisualTreeHelper.GetDpi(PhotoImage).DpiScaleX;
 
     public ViewerWindow() : this(ViewerPreferences.DefaultPath) { }
